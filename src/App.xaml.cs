@@ -7,7 +7,7 @@ using System.Windows.Media;
 using ClipKeep.Models;
 using ClipKeep.Services;
 using ClipKeep.ViewModels;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using Microsoft.Win32;
 
 namespace ClipKeep
@@ -107,6 +107,7 @@ namespace ClipKeep
             };
 
             _trayIcon.TrayLeftMouseDown += (s, ev) => TogglePanel();
+            _trayIcon.ForceCreate(false);
         }
 
         private static System.Drawing.Icon CreateDefaultIcon()

@@ -12,6 +12,8 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Hardcodet.Wpf.TaskbarNotification;
 
 namespace ClipKeep
