@@ -21,6 +21,7 @@ namespace ClipKeep
         private HotkeyService _hotkeyService;
         private StorageService _storageService;
         private bool _isIgnoringClipboard;
+        private int _ignoreClipboardSelection;
 
         protected override void OnStartup(StartupEventArgs e)
         {
@@ -223,10 +224,13 @@ namespace ClipKeep
             // Selecting an item puts its text on the clipboard; for the next 500 ms clipboard
             // changes are dropped so that text is not recorded again as a new entry.
             _isIgnoringClipboard = true;
-            // The flag is cleared from a thread-pool continuation, not the UI thread, and a second
-            // selection within the window starts another timer while the first may still clear the
-            // flag early.
-            System.Threading.Tasks.Task.Delay(500).ContinueWith(_ => _isIgnoringClipboard = false);
+            // The flag is cleared on the UI thread, and only by the timer of the latest selection,
+            // so a second selection within the window keeps its full 500 ms.
+            int selection = ++_ignoreClipboardSelection;
+            System.Threading.Tasks.Task.Delay(500).ContinueWith(_ =>
+            {
+                if (selection == _ignoreClipboardSelection) _isIgnoringClipboard = false;
+            }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         private void OpenSettings()

@@ -259,12 +259,14 @@ namespace ClipKeep
                     uint processId;
                     IntPtr hwnd = GetForegroundWindow();
                     GetWindowThreadProcessId(hwnd, out processId);
-                    Process proc = Process.GetProcessById((int)processId);
-                    if (proc.MainModule != null && proc.MainModule.FileVersionInfo.FileDescription != null)
+                    using (Process proc = Process.GetProcessById((int)processId))
                     {
-                        return proc.MainModule.FileVersionInfo.FileDescription;
+                        if (proc.MainModule != null && proc.MainModule.FileVersionInfo.FileDescription != null)
+                        {
+                            return proc.MainModule.FileVersionInfo.FileDescription;
+                        }
+                        return proc.ProcessName;
                     }
-                    return proc.ProcessName;
                 }
                 catch
                 {
