@@ -374,7 +374,7 @@ namespace ClipKeep
                 string key = keyString.Trim().ToUpper();
                 if (key.Length == 1 && char.IsLetterOrDigit(key[0]))
                 {
-                    return (uint)key[0];
+                    return key[0];
                 }
 
                 switch (key)
